@@ -166,6 +166,8 @@ static void spectrum(const double *nn, int n, HrvReport *report)
         x[k] = nn[j] + (nn[j + 1] - nn[j]) * (tk - times[j]) / (times[j + 1] - times[j]);
     }
     mean = mean_sd(x, samples, &sd);
+    for (k = 0; k < samples; k++)
+        x[k] -= mean;
 
     report->powerLength = HRV_POWER_DATA_LENGTH;
     for (i = 0; i < HRV_POWER_DATA_LENGTH; i++)
@@ -174,8 +176,8 @@ static void spectrum(const double *nn, int n, HrvReport *report)
         re = im = 0;
         for (k = 0; k < samples; k++)
         {
-            re += (x[k] - mean) * cos(2 * M_PI * f * k * dt);
-            im -= (x[k] - mean) * sin(2 * M_PI * f * k * dt);
+            re += x[k] * cos(2 * M_PI * f * k * dt);
+            im -= x[k] * sin(2 * M_PI * f * k * dt);
         }
         p = 2 * dt * (re * re + im * im) / samples; /* one-sided, ms^2/Hz */
         report->powerData[i] = (float)p;
