@@ -15,6 +15,7 @@ namespace NT.Plugins.Melnora.Example
         private Melnora_CHE1_Plugin _plugin = new Melnora_CHE1_Plugin();
         private Grid _grid = new Grid();
         private Button _actionButton = new Button();
+        private NTAppSetting _appSetting = new NTAppSetting { ResultFilesRootPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "results") };
         private DetectionInfo _detectionInfo = new DetectionInfo { ID = DateTime.Now.ToString("yyyyMMddHHmmss") };
         private DetectionAction _detectionAction;
         private int _actionCount;
@@ -43,9 +44,8 @@ namespace NT.Plugins.Melnora.Example
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            var appSetting = new NTAppSetting { ResultFilesRootPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "results") };
             // 插件只保存 IWorkspaceRuntime，示例不提供
-            this._plugin.StartExecuteTask(new object[] { this._grid, new ConsoleLogger(), appSetting, this, null });
+            this._plugin.StartExecuteTask(new object[] { this._grid, new ConsoleLogger(), this._appSetting, this, null });
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace NT.Plugins.Melnora.Example
             else
             {
                 this._plugin.OnDetectionActionFinish(this._detectionAction);
-                Console.WriteLine("record: results/{0}/melnora-{1}.json", this._detectionInfo.ID, this._detectionAction.ActionInfo.Code);
+                Console.WriteLine("record goes to {0}", Path.Combine(this._appSetting.ResultFilesRootPath, this._detectionInfo.ID, "melnora-" + this._detectionAction.ActionInfo.Code + ".json"));
                 this._detectionAction = null;
                 this._actionButton.Content = "开始检测动作";
             }
