@@ -191,7 +191,10 @@ namespace NT.Plugins.Melnora
         {
             if (signalValues != null && signalValues.Count > 0)
             {
-                this._cachedValues.AddRange(signalValues.Select(x => x * _GAIN_RATE).ToList());
+                lock (this._cachedValues)
+                {
+                    this._cachedValues.AddRange(signalValues.Select(x => x * _GAIN_RATE).ToList());
+                }
             }
         }
 
@@ -215,12 +218,15 @@ namespace NT.Plugins.Melnora
 
             _ordinal += 1;
             var offset = _ordinal * _CHUNK_POINT_COUNT;
-            for (int index = 0; index < newValuesLength; index++)
+            lock (this._cachedValues)
             {
-                var inx = offset - index - 1;
-                var v = this._cachedValues[inx];
+                for (int index = 0; index < newValuesLength; index++)
+                {
+                    var inx = offset - index - 1;
+                    var v = this._cachedValues[inx];
 
-                this._printValues[_PAPER_PRINT_LENGTH - index - 1] = v;
+                    this._printValues[_PAPER_PRINT_LENGTH - index - 1] = v;
+                }
             }
         }
 

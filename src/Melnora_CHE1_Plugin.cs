@@ -227,9 +227,12 @@ namespace NT.Plugins.Melnora
                             var content = message.SelectToken("content");
                             if (type != null && content != null)
                             {
-                                if (this._detectingAction && this._detectingActionMelnoraData != null)
+                                lock (this._detectingLocker)
                                 {
-                                    this._detectingActionMelnoraData.Add(message);
+                                    if (this._detectingAction && this._detectingActionMelnoraData != null)
+                                    {
+                                        this._detectingActionMelnoraData.Add(message);
+                                    }
                                 }
                                 var nType = (int)type;
                                 if (nType == 0)//电量
