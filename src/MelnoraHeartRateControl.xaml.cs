@@ -16,8 +16,8 @@ namespace NT.Plugins.Melnora
     public partial class MelnoraHeartRateControl : UserControl
     {
         private const double _BIG_SCALE = 1.0;
-        private const double _LITTER_SCALE = (1.0 / 3.2);
-        private double _scale = _LITTER_SCALE;
+        private const double _LITTLE_SCALE = (1.0 / 3.2);
+        private double _scale = _LITTLE_SCALE;
         private volatile int _timerLock;
         private volatile int _dataNotEnoughTimes;
         private System.Threading.Timer _paperMoveTimer;
@@ -50,13 +50,13 @@ namespace NT.Plugins.Melnora
 
         private void SwitchElectrocardiogram()
         {
-            if (this._scale == _LITTER_SCALE)
+            if (this._scale == _LITTLE_SCALE)
             {
                 SwitchElectrocardiogram(_BIG_SCALE);
             }
             else if (this._scale == _BIG_SCALE)
             {
-                SwitchElectrocardiogram(_LITTER_SCALE);
+                SwitchElectrocardiogram(_LITTLE_SCALE);
             }
         }
 
@@ -67,7 +67,7 @@ namespace NT.Plugins.Melnora
             {
                 btnScale.Content = "-";
             }
-            else if (this._scale == _LITTER_SCALE)
+            else if (this._scale == _LITTLE_SCALE)
             {
                 btnScale.Content = "+";
             }
