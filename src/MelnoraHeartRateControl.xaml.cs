@@ -193,7 +193,7 @@ namespace NT.Plugins.Melnora
             {
                 lock (this._cachedValues)
                 {
-                    this._cachedValues.AddRange(signalValues.Select(x => x * _GAIN_RATE).ToList());
+                    this._cachedValues.AddRange(signalValues.Select(x => x * _GAIN_RATE));
                 }
             }
         }

@@ -322,8 +322,7 @@ namespace NT.Plugins.Melnora
         {
             if (actionMelnoraData != null && actionMelnoraData.MelnoraData != null && actionMelnoraData.DetectionAction != null && actionMelnoraData.DetectionAction is IDetectionAction)
             {
-                IDetectionAction detectionAction = null;
-                detectionAction = (IDetectionAction)actionMelnoraData.DetectionAction;
+                var detectionAction = (IDetectionAction)actionMelnoraData.DetectionAction;
 
                 if (detectionAction.DetectionInfo != null)
                 {
