@@ -18,9 +18,10 @@ namespace NT.Plugins.Melnora
 {
     public class Melnora_CHE1_Plugin : IPlugin
     {
-        private string _serviceURL = "ws://0.0.0.0:12306";        /// <summary>
-                                                                  /// WSS配置
-                                                                  /// </summary>
+        private string _serviceURL = "ws://0.0.0.0:12306";
+        /// <summary>
+        /// WSS配置
+        /// </summary>
         private string _serviceURL_KEY = "serviceURL";
         /// <summary>
         /// 设备名称
