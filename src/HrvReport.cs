@@ -65,7 +65,7 @@ namespace NT.Plugins.Melnora
 
     public class HrvReportConst
     {
-        public const int HRV_END = 200 + 200 * 5;
+        public const int HRV_END = HRV_START + 200 * 5;
         public const int HRV_START = 200;
         public const double HRV_INTERVAL = 0.0078125 * 200 * 5;
         public const int HRV_POWER_DATA_LENGTH = 1000;

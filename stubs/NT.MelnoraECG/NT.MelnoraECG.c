@@ -10,7 +10,7 @@
 #include <sys/stat.h>
 
 /* These mirror HrvReportConst in src/HrvReport.cs. */
-#define HRV_END (200 + 200 * 5)
+#define HRV_END (HRV_START + 200 * 5)
 #define HRV_START 200
 #define HRV_INTERVAL (0.0078125 * 200 * 5)
 #define HRV_POWER_DATA_LENGTH 1000
